@@ -252,22 +252,24 @@ namespace StyleViewKeypad
 
             try
             {
-                ManagementObjectSearcher deviceSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_USBControllerDevice");
-                ManagementObjectCollection devices = deviceSearcher.Get();
-
-                foreach (var device in devices)
+                using (ManagementObjectSearcher deviceSearcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_USBControllerDevice"))
+                using (ManagementObjectCollection devices = deviceSearcher.Get())
                 {
-                    string device_id = ((ManagementObject)device)["Dependent"].ToString().ToLower();
-
-                    int vid_index = device_id.IndexOf("vid_");
-                    string vid = device_id.Substring(vid_index + 4).Substring(0, 4);
-
-                    int pid_index = device_id.IndexOf("pid_");
-                    string pid = device_id.Substring(pid_index + 4).Substring(0, 4);
-
-                    if (vid == "1b14" && pid == "0666")
+                    foreach (var device in devices)
                     {
-                        talbenor_controller_active = true;
+                        string device_id = ((ManagementObject)device)["Dependent"].ToString().ToLower();
+                        device.Dispose();
+
+                        int vid_index = device_id.IndexOf("vid_");
+                        string vid = device_id.Substring(vid_index + 4).Substring(0, 4);
+
+                        int pid_index = device_id.IndexOf("pid_");
+                        string pid = device_id.Substring(pid_index + 4).Substring(0, 4);
+
+                        if (vid == "1b14" && pid == "0666")
+                        {
+                            talbenor_controller_active = true;
+                        }
                     }
                 }
             }
@@ -367,7 +369,7 @@ namespace StyleViewKeypad
 
         public void EventHandler(DrawerDriverWrapper.EventInfo event_info)
         {
-            this.GetDrawerRowStatus();
+            this.Dispatcher.BeginInvoke(new Action(() => this.GetDrawerRowStatus()));
 
             // Handle events that occur in thread
             switch (event_info.eventCode)
@@ -791,8 +793,7 @@ namespace StyleViewKeypad
             {
                 auth = AuthStatus.VALID_PIN_MASTER;
             }
-
-            if (pin == pharmacyPin)
+            else if (pin == pharmacyPin)
             {
                 auth = AuthStatus.VALID_PIN_PHARMACY;
             }
@@ -833,7 +834,14 @@ namespace StyleViewKeypad
 
             if (this._firmware_version >= 3)
             {
-                unlockAll = this._driver.GetUnlockMode() == 1;
+                try
+                {
+                    unlockAll = this._driver.GetUnlockMode() == 1;
+                }
+                catch (Exception e)
+                {
+                    this.HandleException(e);
+                }
             }
 
             switch (auth)
