@@ -257,7 +257,7 @@ namespace StyleViewKeypad
                 {
                     foreach (var device in devices)
                     {
-                        string device_id = ((ManagementObject)device)["Dependent"].ToString().ToLower();
+                        string device_id = device["Dependent"].ToString().ToLower();
                         device.Dispose();
 
                         int vid_index = device_id.IndexOf("vid_");
@@ -357,13 +357,11 @@ namespace StyleViewKeypad
         {
             if (event_info.eventCode == EventCode.FAULT_EVENT)
             {
-                Thread t = new Thread(() => FaultHandler(event_info));
-                t.Start();
+                new Thread(() => FaultHandler(event_info)).Start();
             }
             else
             {
-                Thread t = new Thread(() => EventHandler(event_info));
-                t.Start();
+                new Thread(() => EventHandler(event_info)).Start();
             }
         }
 
@@ -425,8 +423,7 @@ namespace StyleViewKeypad
 
         private void HandleUnexpectedDrawerResult(int result)
         {
-            string msg = "Drawer controller returned unexpected value";
-            this.SetKeypadMode(KeypadMode.Ready, TransitionType.Failure, msg);
+            this.SetKeypadMode(KeypadMode.Ready, TransitionType.Failure, "Drawer controller returned unexpected value");
         }
 
         private int GetFirmwareVersion()
