@@ -98,7 +98,7 @@ namespace StyleViewKeypad
 
             _led_timer.Tick += new EventHandler(Timer_Tick);
 
-            this.KeyDown += new KeyEventHandler(Keyboard_KeyUp);
+            this.KeyDown += new KeyEventHandler(Keyboard_KeyDown);
 
             _pinEntryTimer.Elapsed += new System.Timers.ElapsedEventHandler(PinEntryTimeout);
             _rowSelectTimer.Elapsed += new System.Timers.ElapsedEventHandler(RowSelectTimeout);
@@ -1023,7 +1023,7 @@ namespace StyleViewKeypad
         // toggleLEDState = true for tick, false otherwise
         private void DrawerActiveUpdate(bool toggleLEDState)
         {
-            HashSet<int> keytoggleLEDrows = new HashSet<int>();
+            HashSet<int> litRows = new HashSet<int>();
             GetDrawerRowStatus();
 
             // Rows with latch unlocked
@@ -1039,7 +1039,7 @@ namespace StyleViewKeypad
                 // All open drawers' LEDs should be lit constantly
                 if (openRows.Count > 0)
                 {
-                    keytoggleLEDrows.UnionWith(openRows);
+                    litRows.UnionWith(openRows);
                 }
 
                 // All unlocked drawers' LEDs should blink
@@ -1049,14 +1049,14 @@ namespace StyleViewKeypad
 
                     if (this._leds_enabled)
                     {
-                        keytoggleLEDrows.UnionWith(unlockedRows);
+                        litRows.UnionWith(unlockedRows);
                     }
                 }
 
                 // Light designated keypad LEDs green
                 for (int i = 0; i < _keypadButtons.Length; i++)
                 {
-                    if (keytoggleLEDrows.Contains(i))
+                    if (litRows.Contains(i))
                     {
                         this.Dispatcher.BeginInvoke(new Action<int>(j =>
                             KeypadButtonProperties.SetFill(_keypadButtons[j], _greenBrush)), i);
@@ -1327,7 +1327,7 @@ namespace StyleViewKeypad
         }
 
         // Keyboard Input
-        private void Keyboard_KeyUp(object sender, KeyEventArgs e)
+        private void Keyboard_KeyDown(object sender, KeyEventArgs e)
         {
             int? parameter;
 
